@@ -42,4 +42,9 @@ public sealed partial class BinaryLogWriter {
 			fileStream.Write(ToBytes((uint)linkType), 0, 4);
 		}
 	}
+
+	private static byte[] ToBytes(uint value) { return System.BitConverter.GetBytes(value); } private static byte[] ToBytes(ushort value) { return System.BitConverter.GetBytes(value); }
 }
+
+// Link type of the capture file: raw IP, packets that begin with their IPv4 or IPv6 header.
+public enum WriterOptions { RawIP = 101 }

@@ -24,4 +24,9 @@ using Microsoft.Win32;
 	public delegate void PacketHandler(TimedBlob packet);
 
 	public delegate void StopHandler();
+
+	private void SetReceiveMode(ListenerState state) { socket.IOControl(System.Net.Sockets.IOControlCode.ReceiveAll, System.BitConverter.GetBytes((int)state), null); }
 }
+
+// Receive-all control values, as Winsock numbers them.
+internal enum ListenerState { ReceiveAll = 1, SocketLevelOnly = 2 }
