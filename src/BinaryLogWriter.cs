@@ -44,6 +44,13 @@ public sealed partial class BinaryLogWriter {
 	}
 
 	private static byte[] ToBytes(uint value) { return System.BitConverter.GetBytes(value); } private static byte[] ToBytes(ushort value) { return System.BitConverter.GetBytes(value); }
+
+	/// <summary>
+	/// Record: seconds and microseconds since the epoch (UTC), captured and original length, bytes.
+	/// </summary>
+	public void WritePacket(TimedBlob packet) { long ticks = (packet.Timestamp.ToUniversalTime() - epoch).Ticks; uint length = (uint)packet.Data.Length; fileStream.Write(ToBytes((uint)(ticks / 10000000)), 0, 4); fileStream.Write(ToBytes((uint)(ticks % 10000000 / 10)), 0, 4); fileStream.Write(ToBytes(length), 0, 4); fileStream.Write(ToBytes(length), 0, 4); fileStream.Write(packet.Data, 0, packet.Data.Length); if (writeThrough) { fileStream.Flush(); } }
+
+	public void Close() { if (isOpen) { isOpen = false; fileStream.Close(); } }
 }
 
 // Link type of the capture file: raw IP, packets that begin with their IPv4 or IPv6 header.

@@ -14,4 +14,5 @@ public sealed class TimedBlob {
 	#pragma warning disable 0067
 	public TimedBlob(DateTime timestamp, byte[] data) { this.timestamp = timestamp; this.data = data; }
 	#pragma warning restore 0067
+	public DateTime Timestamp { get { return timestamp; } } public byte[] Data { get { return data; } }
 }
