@@ -26,6 +26,14 @@ using Microsoft.Win32;
 	public delegate void StopHandler();
 
 	private void SetReceiveMode(ListenerState state) { socket.IOControl(System.Net.Sockets.IOControlCode.ReceiveAll, System.BitConverter.GetBytes((int)state), null); }
+
+		/// <summary>
+		/// Receives while running: each datagram is one IP packet, handed on with its arrival time.
+		/// The mutex keeps a stop from cutting a packet being handed on.
+		/// </summary>
+		internal void Start(PacketHandler packetHandler, StopHandler stopHandler) { this.packetHandler = packetHandler; this.stopHandler = stopHandler; running = true; byte[] buffer = new byte[65535]; while (running) { int length = socket.Receive(buffer); System.DateTime arrival = System.DateTime.UtcNow; byte[] data = new byte[length]; System.Array.Copy(buffer, data, length); mutex.WaitOne(); if (running) { packetCount++; packetHandler(new TimedBlob(arrival, data)); } mutex.ReleaseMutex(); } }
+
+	internal int Stop() { mutex.WaitOne(); running = false; stopHandler(); mutex.ReleaseMutex(); return packetCount; }
 }
 
 // Receive-all control values, as Winsock numbers them.

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 public class CaptureTests
@@ -37,5 +40,23 @@ public class CaptureTests
 		writer.WritePacket(new TimedBlob(new DateTime(1970, 1, 1, 0, 0, 1, DateTimeKind.Utc), new byte[] { 0x45 }));
 		writer.Close();
 		Assert.Equal("1.000000 45", Records(path).Last());
+	}
+
+	// Needs root and the receive-all stand-in preloaded (README).
+	[Fact]
+	public void ListenerHandsEveryPacketToTheWriterUntilStopped()
+	{
+		string path = Path.GetTempFileName();
+		byte[] marker = Guid.NewGuid().ToByteArray();
+		string hex = BitConverter.ToString(marker);
+		var writer = new BinaryLogWriter(path, WriterOptions.RawIP);
+		var listener = new RawSocketListener(IPAddress.Parse("127.0.0.1"), 0);
+		int seen = 0;
+		new Thread(() => listener.Start(packet => { writer.WritePacket(packet); if (BitConverter.ToString(packet.Data).Contains(hex)) Interlocked.Increment(ref seen); }, writer.Close)) { IsBackground = true }.Start();
+		using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+			for (byte i = 0; i < 3; i++) udp.Send(marker.Concat(new[] { i }).ToArray(), 17, (IPEndPoint)udp.Client.LocalEndPoint);
+		for (int wait = 0; wait < 50 && Volatile.Read(ref seen) < 3; wait++) Thread.Sleep(100);
+		Assert.True(listener.Stop() >= 3);
+		for (int i = 0; i < 3; i++) Assert.Single(Records(path), record => record.EndsWith(hex + "-0" + i));
 	}
 }
