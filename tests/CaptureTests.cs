@@ -39,7 +39,7 @@ public class CaptureTests
 		writer = new BinaryLogWriter(path, WriterOptions.RawIP, FileMode.Append, 1048576);
 		writer.WritePacket(new TimedBlob(new DateTime(1970, 1, 1, 0, 0, 1, DateTimeKind.Utc), new byte[] { 0x45 }));
 		writer.Close();
-		Assert.Equal("1.000000 45", Records(path).Last());
+		Assert.Equal(new[] { "1.000000 45" }, Records(path).Skip(2));
 	}
 
 	// Needs root and the receive-all stand-in preloaded (README).
