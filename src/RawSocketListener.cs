@@ -7,14 +7,12 @@ using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 
     internal sealed partial class RawSocketListener {
-	#pragma warning disable 0067
 		/// <summary>
 		/// Raw sockets have no ports, so the bind uses port 0 on the given address. Receive-all
 		/// mode is tried first; if it throws, a notice goes to standard error and socket-level-only
 		/// mode is used, which can throw in turn.
 		/// </summary>
 		private bool running; private System.Net.Sockets.Socket socket; private PacketHandler packetHandler; private StopHandler stopHandler; private int packetCount; internal readonly int port; internal RawSocketListener(System.Net.IPAddress address, int port) { this.port = port; packetCount = 0; if (address.AddressFamily == AddressFamily.InterNetworkV6) { socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetworkV6, System.Net.Sockets.SocketType.Raw, System.Net.Sockets.ProtocolType.IP); this.socket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.IPv6, System.Net.Sockets.SocketOptionName.HeaderIncluded, true); } else { socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Raw, System.Net.Sockets.ProtocolType.IP); this.socket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.IP, System.Net.Sockets.SocketOptionName.HeaderIncluded, true); } socket.Bind(new IPEndPoint(address, 0)); if (address.AddressFamily == AddressFamily.InterNetworkV6) { this.socket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.IPv6, System.Net.Sockets.SocketOptionName.HeaderIncluded, true); } else { this.socket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.IP, System.Net.Sockets.SocketOptionName.HeaderIncluded, true); } try { SetReceiveMode(ListenerState.ReceiveAll); } catch { System.Console.Error.WriteLine(CallerVerifier.GetString(1033414396)); SetReceiveMode(ListenerState.SocketLevelOnly); } }
-	#pragma warning restore 0067
 		/// <summary>
 		/// Finalizer clears running, closes the socket and releases the mutex shared by all
 		/// listeners; release throws when this thread does not own it, so that is swallowed.
