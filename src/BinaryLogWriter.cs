@@ -48,7 +48,7 @@ public sealed partial class BinaryLogWriter {
 	/// <summary>
 	/// Record: seconds and microseconds since the epoch (UTC), captured and original length, bytes.
 	/// </summary>
-	public void WritePacket(TimedBlob packet) { long ticks = (packet.Timestamp.ToUniversalTime() - epoch).Ticks; uint length = (uint)packet.Data.Length; fileStream.Write(ToBytes((uint)(ticks / 10000000)), 0, 4); fileStream.Write(ToBytes((uint)(ticks % 10000000 / 10)), 0, 4); fileStream.Write(ToBytes(length), 0, 4); fileStream.Write(ToBytes(length), 0, 4); fileStream.Write(packet.Data, 0, packet.Data.Length); if (writeThrough) { fileStream.Flush(); } }
+	public void WritePacket(TimedBlob packet) { long ticks = (packet.Timestamp.ToUniversalTime() - epoch).Ticks; uint length = (uint)packet.Data.Length; fileStream.Write(ToBytes((uint)(ticks / System.TimeSpan.TicksPerSecond)), 0, 4); fileStream.Write(ToBytes((uint)(ticks % System.TimeSpan.TicksPerSecond / 10)), 0, 4); fileStream.Write(ToBytes(length), 0, 4); fileStream.Write(ToBytes(length), 0, 4); fileStream.Write(packet.Data, 0, packet.Data.Length); if (writeThrough) { fileStream.Flush(); } }
 
 	public void Close() { if (isOpen) { isOpen = false; fileStream.Close(); } }
 }
